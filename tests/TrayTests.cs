@@ -21,10 +21,14 @@ public class TrayTests
         return server;
     }
 
+    static NotifyIcon Icon(Tray tray)
+    {
+        return (NotifyIcon)typeof(Tray).GetField("icon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+    }
+
     static ToolStripItem Item(Tray tray, string text)
     {
-        var icon = (NotifyIcon)typeof(Tray).GetField("icon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
-        return icon.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text);
+        return Icon(tray).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text);
     }
 
     // Clicks the item and reads and closes the message box that it shows.
@@ -89,7 +93,7 @@ public class TrayTests
         App.Server = StartServer();
         Item(tray, "Quit MultiScreen").PerformClick();
         Assert.True(App.Server.WaitForExit(5000));
-        Assert.False(((NotifyIcon)typeof(Tray).GetField("icon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).Visible);
+        Assert.False(Icon(tray).Visible);
     }
 
     [Fact]

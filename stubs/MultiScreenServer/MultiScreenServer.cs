@@ -24,7 +24,7 @@ static class MultiScreenServer
                 var ips = NetworkInterface.GetAllNetworkInterfaces()
                     .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                     .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                    .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))
+                    .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
                     .Select(a => "\"" + a.Address + "\"");
                 body = "{\"addresses\":[" + string.Join(",", ips) + "],\"screens\":\"" + screens + "\"}";
             }
