@@ -3,11 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 public class InstallerTests
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    const string Apps = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MultiScreen";
 
     // Runs MultiScreen-Setup.exe as a user does; its exit code and what it printed.
     static int Setup(string args, out string[] lines)
@@ -32,6 +34,9 @@ public class InstallerTests
             Assert.True(File.Exists(Path.Combine(dir, f)), f);
         Assert.True(Directory.Exists(Path.Combine(dir, "videos")) && Directory.Exists(Path.Combine(dir, "photos")));
         Assert.False(File.Exists(Path.Combine(dir, "server.py")));
+        using (var key = Registry.CurrentUser.OpenSubKey(Apps))     // /NOSHORTCUTS still registers in "Apps"
+            Assert.Equal(dir, key?.GetValue("InstallLocation"));
+        Registry.CurrentUser.DeleteSubKeyTree(Apps);
         Directory.Delete(dir, true);
     }
 
@@ -61,6 +66,7 @@ public class InstallerTests
         Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "MultiScreen is installed.");
         Assert.Equal("Start MultiScreen ▶", go.Text);
         Assert.True(File.Exists(Path.Combine(dir, "MultiScreen.exe")));
+        Registry.CurrentUser.DeleteSubKeyTree(Apps);
         Directory.Delete(dir, true);
     }
 }

@@ -81,9 +81,8 @@ internal static class Installer
 
         string exe = Path.Combine(dir, "MultiScreen.exe");
 
-        // The uninstall registry entry and the startup link are only written when shortcuts are
-        // requested, so /NOSHORTCUTS also leaves Windows "Apps" without an entry, not just the
-        // desktop without an icon.
+        // The desktop and Start-menu links are only made when shortcuts are requested; the
+        // uninstall registry entry and the startup link are written either way.
         if (shortcuts)
         {
             progress("Creating the desktop icon…", 85);
@@ -100,26 +99,26 @@ internal static class Installer
                  dir, "Remove MultiScreen", exe + ",0");
             foreach (var x in new[] { "Open Screens Fullscreen.lnk", "Close Screens.lnk" })
             { try { File.Delete(Path.Combine(startMenu, x)); } catch { /* not there — fine */ } }
-
-            progress("Registering in Windows “Apps”…", 92);
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MultiScreen"))
-            {
-                key.SetValue("DisplayName", "MultiScreen");
-                key.SetValue("DisplayVersion", Version);
-                key.SetValue("Publisher", "MultiScreen");
-                key.SetValue("DisplayIcon", exe + ",0");
-                key.SetValue("InstallLocation", dir);
-                key.SetValue("UninstallString", "powershell.exe -NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(dir, "uninstall.ps1") + "\"");
-                key.SetValue("NoModify", 1, RegistryValueKind.DWord);
-                key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-            }
-
-            // An existing startup link is rewritten to point at this exe with --startup. None is
-            // ever created when it is absent.
-            string startup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "MultiScreen Server.lnk");
-            if (File.Exists(startup))
-                Link(startup, exe, "--startup", dir, "Start MultiScreen");
         }
+
+        progress("Registering in Windows “Apps”…", 92);
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MultiScreen"))
+        {
+            key.SetValue("DisplayName", "MultiScreen");
+            key.SetValue("DisplayVersion", Version);
+            key.SetValue("Publisher", "MultiScreen");
+            key.SetValue("DisplayIcon", exe + ",0");
+            key.SetValue("InstallLocation", dir);
+            key.SetValue("UninstallString", "powershell.exe -NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(dir, "uninstall.ps1") + "\"");
+            key.SetValue("NoModify", 1, RegistryValueKind.DWord);
+            key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
+        }
+
+        // An existing startup link is rewritten to point at this exe with --startup. None is
+        // ever created when it is absent.
+        string startup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "MultiScreen Server.lnk");
+        if (File.Exists(startup))
+            Link(startup, exe, "--startup", dir, "Start MultiScreen");
         progress("Done", 100);
     }
 
