@@ -52,7 +52,7 @@ internal static class Installer
                     continue;
                 // An empty Name marks a folder entry in the archive, which has nothing to extract.
                 if (e.Name.Length == 0) { Directory.CreateDirectory(target); continue; }
-                // The keep list is matched on the file name only, lower-cased, so a licence.key or
+                // The keep list is matched on the file name only, lower-cased, so a license.key or
                 // config.json in any subfolder is also left alone when it already exists. On a
                 // first install the bundled copy is written.
                 if (Array.IndexOf(keep, e.Name.ToLowerInvariant()) >= 0 && File.Exists(target))
