@@ -65,7 +65,7 @@ public class TrayTests
                 Assert.NotEmpty(ips);
                 var text = Message(new Tray(), "Network address for other PCs…");
                 Assert.StartsWith("On each other PC / TV, open:\n\n", text);
-                Assert.Equal(ips.Select(ip => "http://" + ip + ":8080/screen"),
+                Assert.Equal(ips.Select(ip => "http://" + ip + ":" + App.Port + "/screen"),
                              text.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("http://")));
             }
             finally { server.Kill(); }
